@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Text;
 using Xunit;
-using ZalneNex.Db;
 
 namespace ZalneNex.Db.Tests
 {
