@@ -78,7 +78,7 @@ namespace ZalneNex.Db
         {
             // Any file already open is closed first, so the one connection always points at the
             // latest path.
-            m_instanceConnection.Close();
+            CloseDb();
 
             string strConn = string.Format("Data Source={0};New=False;Compress=True;Synchronous=Off;UTF8Encoding=True;Version=3",   strPath);
             m_instanceConnection.ConnectionString = strConn;
@@ -89,13 +89,14 @@ namespace ZalneNex.Db
             catch (Exception ex)
             {
                 PublicFunc.ShowExceptionErr(ex, MethodInfo.GetCurrentMethod(), strConn);
+                return false;
             }
             return true;
         }
 
         public virtual bool OpenDb(string strPath, string strPass)
         {
-            m_instanceConnection.Close();
+            CloseDb();
 
             string strConn = string.Format("Data Source={0};New=False;Compress=True;Synchronous=Off;UTF8Encoding=True;Version=3",   strPath);
             m_instanceConnection.ConnectionString = strConn;
@@ -109,15 +110,19 @@ namespace ZalneNex.Db
             catch (Exception ex)
             {
                 PublicFunc.ShowExceptionErr(ex, MethodInfo.GetCurrentMethod(), strConn);
+                return false;
             }
             return true;
         }
 
         public virtual bool CloseDb()
         {
-            // Closing is skipped when not open, and the call always reports true.
+            // Closing is skipped when not open, and the call always reports true. Closing ends
+            // any open transaction, so it is cleared too.
             if (m_instanceConnection.State == ConnectionState.Open)
                 m_instanceConnection.Close();
+            m_instanceTrans = null;
+            Trans = m_instanceTrans;
 
             return true;
         }
@@ -134,7 +139,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand cmdData = m_instanceConnection.CreateCommand();
+                    using SQLiteCommand cmdData = m_instanceConnection.CreateCommand();
     
                     // The command only joins the open transaction when one exists. Otherwise it
                     // autocommits.
@@ -177,7 +182,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand cmdData = m_instanceConnection.CreateCommand();
+                    using SQLiteCommand cmdData = m_instanceConnection.CreateCommand();
     
                     if (IsInTrans)
                         cmdData.Transaction = m_instanceTrans;
@@ -218,7 +223,7 @@ namespace ZalneNex.Db
                 {
                     // The adapter runs on the shared connection. A closed connection returns null
                     // instead of an empty table.
-                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(strSql, m_instanceConnection);
+                    using SQLiteDataAdapter adapter = new SQLiteDataAdapter(strSql, m_instanceConnection);
                     DataTable dt = new DataTable();
                     adapter.Fill(dt);
                     return dt;
@@ -238,7 +243,7 @@ namespace ZalneNex.Db
             {
                 try
                 {
-                    SQLiteCommand cmdData = m_instanceConnection.CreateCommand();    
+                    using SQLiteCommand cmdData = m_instanceConnection.CreateCommand();    
 
                     if (IsInTrans)
                         cmdData.Transaction = m_instanceTrans;

@@ -58,6 +58,9 @@ namespace ZalneNex.Db.Tests
             Assert.True(m_db.CloseDb());
             Assert.False(m_db.IsOpened);
             Assert.True(m_db.CloseDb());
+            Assert.True(m_db.OpenDb(m_strPath));
+            CaptureError(() => Assert.False(m_db.OpenDb(Path.Combine(m_strPath + ".missing", "x.db"))));
+            Assert.False(m_db.IsOpened);
         }
 
         [Fact]
@@ -70,14 +73,14 @@ namespace ZalneNex.Db.Tests
             m_db.CloseDb();
             Assert.DoesNotContain("plain words", Encoding.ASCII.GetString(File.ReadAllBytes(strPath)));
 
-            m_db.OpenDb(strPath, "pw");
+            Assert.True(m_db.OpenDb(strPath, "pw"));
             Assert.Equal("plain words", m_db.ExecuteScale("select Text from Secret"));
 
             string strErr = CaptureError(() =>
             {
-                m_db.OpenDb(strPath);
+                Assert.False(m_db.OpenDb(strPath));
                 Assert.Null(m_db.ExecuteScale("select Text from Secret"));
-                m_db.OpenDb(strPath, "other");
+                Assert.False(m_db.OpenDb(strPath, "other"));
                 Assert.Null(m_db.ExecuteScale("select Text from Secret"));
             });
             Assert.NotEqual("", strErr);
