@@ -356,7 +356,7 @@ namespace ZalneNex.Db
                 string strSql = string.Format("select count(1) from {0} where {1}=? {2}", strTable, strField, strOutWhere);
                 // Only the value is bound as a parameter. Table and field names are formatted into
                 // the SQL text.
-                object objMax = m_instance.ExecuteScale(strSql, (object)strValue);
+                object objMax = m_instance.ExecuteScale(strSql, strValue);
                 if (objMax is long)
                     return (long)objMax > 0;
             }
@@ -379,7 +379,7 @@ namespace ZalneNex.Db
                 // Excludes the record being edited. For example, record 5 keeping its own name
                 // counts 0, but another row with that name counts 1.
                 string strSql = string.Format("select count(1) from {0} where {1}=? and ID <>{2} {3}", strTable, strField, nID, strOutWhere);
-                object objMax = m_instance.ExecuteScale(strSql, (object)strValue);
+                object objMax = m_instance.ExecuteScale(strSql, strValue);
                 if (objMax is long)
                     return (long)objMax > 0;
             }
@@ -417,7 +417,7 @@ namespace ZalneNex.Db
                 long nID = 0;
                 string strSql = string.Format("select ID from {0} where {1}=?", strTable, strField);
                 // If several rows match, ExecuteScalar gives the first row's ID. No match gives 0.
-                object objID = m_instance.ExecuteScale(strSql, (object)strText);
+                object objID = m_instance.ExecuteScale(strSql, strText);
                 if (objID is long)
                             nID = (long)objID;
 
