@@ -356,9 +356,9 @@ namespace ZalneNex.Db
                 string strSql = string.Format("select count(1) from {0} where {1}=? {2}", strTable, strField, strOutWhere);
                 // Only the value is bound as a parameter. Table and field names are formatted into
                 // the SQL text.
-                object objMax = m_instance.ExecuteScale(strSql, strValue);
-                if (objMax is long)
-                    return (long)objMax > 0;
+                object objCount = m_instance.ExecuteScale(strSql, strValue);
+                if (objCount is long)
+                    return (long)objCount > 0;
             }
             return false;
         }
@@ -379,9 +379,9 @@ namespace ZalneNex.Db
                 // Excludes the record being edited. For example, record 5 keeping its own name
                 // counts 0, but another row with that name counts 1.
                 string strSql = string.Format("select count(1) from {0} where {1}=? and ID <>{2} {3}", strTable, strField, nID, strOutWhere);
-                object objMax = m_instance.ExecuteScale(strSql, strValue);
-                if (objMax is long)
-                    return (long)objMax > 0;
+                object objCount = m_instance.ExecuteScale(strSql, strValue);
+                if (objCount is long)
+                    return (long)objCount > 0;
             }
             return false;
         }
