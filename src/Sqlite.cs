@@ -70,7 +70,7 @@ namespace ZalneNex.Db
         {
             get
             {
-                return (m_instanceTrans == null) ? false : true;
+                return m_instanceTrans != null;
             }
         }
 
