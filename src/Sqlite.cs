@@ -414,14 +414,11 @@ namespace ZalneNex.Db
                              strField   != string.Empty && 
                              strText    != string.Empty);
 
-                long nID = 0;
                 string strSql = string.Format("select ID from {0} where {1}=?", strTable, strField);
                 // If several rows match, ExecuteScalar gives the first row's ID. No match gives 0.
                 object objID = m_instance.ExecuteScale(strSql, strText);
                 if (objID is long)
-                            nID = (long)objID;
-
-                 return nID;
+                    return (long)objID;
             }
             return 0;
 
