@@ -10,7 +10,8 @@ namespace ZalneNex.Db.Example
         public static void Main(string[] args)
         {
             Sqlite db = Sqlite.Instance;
-            db.OpenDb(args[0]);
+            if (!db.OpenDb(args[0]))
+                Environment.Exit(1);
             db.ExecuteNonQuery("create table if not exists Item(ID integer, Name text)");
 
             for (int n = 1; n < args.Length; n++)
